@@ -255,7 +255,7 @@ namespace Galririx.WwiseSoundTool
         public static void EncodeAllCommand(string[] parameters)
         {
             Console.WriteLine("!!! WARNING - This method is still under development. " +
-                "All .wav files in the current working folder will be encoded!");
+                "All files matching {0} in the current working folder will be encoded!", parameters[0]);
             Console.Write("\nDo you wish to continue? y/N");
 
             // Only an answer of "n" or "N" cancels. Any other reply, including an empty line,
@@ -265,9 +265,9 @@ namespace Galririx.WwiseSoundTool
                 return;
             }
 
-            // Only the current working folder is scanned, and the file_filter argument is not
-            // read. Existing .wem files with the same base name are overwritten.
-            IEnumerable<string> fileList = Directory.EnumerateFiles(".", "*.wav");
+            // Only the current working folder is scanned. Existing .wem files with the same base
+            // name are overwritten.
+            IEnumerable<string> fileList = Directory.EnumerateFiles(".", parameters[0]);
 
             foreach (string wavFilename in fileList)
             {
@@ -282,7 +282,7 @@ namespace Galririx.WwiseSoundTool
         public static void DecodeAllCommand(string[] parameters)
         {
             Console.WriteLine("!!! WARNING - This method is still under development. " +
-                "All .wem files in the current working folder will be decoded!");
+                "All files matching {0} in the current working folder will be decoded!", parameters[0]);
             Console.Write("\nDo you wish to continue? y/N");
 
             // Only "n" or "N" cancels. An empty answer proceeds with the batch.
@@ -291,9 +291,9 @@ namespace Galririx.WwiseSoundTool
                 return;
             }
 
-            // Scans only the current working folder for *.wem, whatever filter was passed.
-            // Existing .wav files with matching names are overwritten.
-            IEnumerable<string> fileList = Directory.EnumerateFiles(".", "*.wem");
+            // Scans only the current working folder for files matching the filter. Existing .wav
+            // files with matching names are overwritten.
+            IEnumerable<string> fileList = Directory.EnumerateFiles(".", parameters[0]);
 
             foreach(string wemFilename in fileList)
             {
@@ -351,9 +351,9 @@ namespace Galririx.WwiseSoundTool
             }
 
             // The bank is read fully before being written back to the same path, so the source
-            // file is replaced.
+            // file is replaced. A stream already under that id is replaced.
             WwiseSoundbank bank = new WwiseSoundbank(bankFilename);
-            bank.EmbeddedWems.Add(id, File.ReadAllBytes(inFilename));
+            bank.EmbeddedWems[id] = File.ReadAllBytes(inFilename);
             bank.WriteFile(bankFilename);
         }
 
@@ -378,11 +378,21 @@ namespace Galririx.WwiseSoundTool
             Console.WriteLine("!!! WARNING - This method is still entirely experiental and untested.");
             Console.Write("\nDo you wish to continue? y/N");
 
-            // Only "n" or "N" cancels. Otherwise the method returns without packing anything.
+            // Only "n" or "N" cancels.
             if (Console.ReadLine().ToLower() == "n")
             {
                 return;
             }
+
+            // Each matching file of the current working folder is packed under the id its name
+            // gives, as PackCommand does, and the bank is written once.
+            WwiseSoundbank bank = new WwiseSoundbank(parameters[1]);
+            foreach (string wemFilename in Directory.EnumerateFiles(".", parameters[0]))
+            {
+                long id = Convert.ToInt64(Path.GetFileNameWithoutExtension(wemFilename));
+                bank.EmbeddedWems[id] = File.ReadAllBytes(wemFilename);
+            }
+            bank.WriteFile(parameters[1]);
         }
 
         
@@ -390,11 +400,23 @@ namespace Galririx.WwiseSoundTool
         {
             string inFilename = parameters[0];
 
-            // The input is always parsed as a soundbank.
-            WwiseSoundbank bank = new WwiseSoundbank(inFilename);
-
             System.Text.StringBuilder infoString
                 = new System.Text.StringBuilder();
+
+            // A file that starts with "RIFF" is a stream; anything else is parsed as a soundbank.
+            byte[] contents = File.ReadAllBytes(inFilename);
+            if (contents.Length >= 4 && System.Text.Encoding.ASCII.GetString(contents, 0, 4) == "RIFF")
+            {
+                WavFile wav = new WavFile(inFilename);
+                infoString.AppendFormat("Wwise Stream File: {0}\n", inFilename);
+                infoString.AppendFormat("\nFormat Tag: 0x{0:X4}\nChannels: {1}\nSample Rate: {2} Hz\n" +
+                    "Bits Per Sample: {3}\nBlock Align: {4}\nData: {5} Bytes\n", wav.FormatTag, wav.Channels,
+                    wav.SamplesPerSecond, wav.BitsPerSample, wav.BlockAlign, wav.Data.Length);
+                Console.Write(infoString.ToString());
+                return;
+            }
+
+            WwiseSoundbank bank = new WwiseSoundbank(inFilename);
 
             infoString.AppendFormat("Wwise Soundbank File: {0}\n", inFilename);
 
