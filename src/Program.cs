@@ -30,8 +30,8 @@ namespace Galririx.WwiseSoundTool
     delegate void ConsoleCommand(string[] parameters);
 
     /// <summary>
-    /// One entry of the command table. Parameters lists the argument names shown in the help text,
-    /// and its length is the minimum argument count Main demands.
+    /// One entry of the command table. Parameters lists the argument names shown in the help text;
+    /// Main demands all but those in braces, which are optional.
     /// </summary>
     struct WwiseSoundToolCommand
     {
@@ -140,9 +140,9 @@ namespace Galririx.WwiseSoundTool
                 // Command names are compared case-sensitively.
                 if (item.Command == args[0])
                 {
-                    // Every listed parameter must be supplied, including ones shown in braces.
+                    // Every listed parameter must be supplied, except ones shown in braces.
                     // Extra arguments are allowed and passed through.
-                    if (args.Length - 1 < item.Parameters.Length)
+                    if (args.Length - 1 < Array.FindAll(item.Parameters, parameter => !parameter.StartsWith("{")).Length)
                     {
                         PrintUsage();
                         return;

@@ -191,11 +191,12 @@ namespace Galririx.WwiseSoundTool.Tests
         {
             File.WriteAllBytes("bank.bnk", Section("BKHD", new byte[8]).Concat(Section("HIRC", new byte[4])).ToArray());
             File.WriteAllBytes("a.wem", Stream20_);
-            File.WriteAllBytes("b.wem", Stream10_);
+            File.WriteAllBytes("10.wem", Stream10_);
 
-            // DIDX and DATA go after BKHD, ids ascending, each stream on a 16-byte boundary.
+            // DIDX and DATA go after BKHD, ids ascending, each stream on a 16-byte boundary. With
+            // no id, the file name gives it.
             Run("", "pack", "a.wem", "bank.bnk", "20");
-            Run("", "pack", "b.wem", "bank.bnk", "10");
+            Run("", "pack", "10.wem", "bank.bnk");
             Assert.Equal(Bank(), File.ReadAllBytes("bank.bnk"));
 
             // Putting back an extracted stream leaves the bank byte-identical.
